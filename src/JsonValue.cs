@@ -32,7 +32,11 @@ namespace DSPCustomRecipes
         public JsonValue Get(string key)
         {
             List<KeyValuePair<string, JsonValue>> members = ObjectValue;
-            for (int i = (members == null ? 0 : members.Count) - 1; i >= 0; i--)
+            if (members == null)
+            {
+                return null;
+            }
+            for (int i = members.Count - 1; i >= 0; i--)
             {
                 if (members[i].Key == key)
                 {
