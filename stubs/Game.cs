@@ -124,6 +124,7 @@ public class GameHistoryData
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Import(BinaryReader r)
     {
+        // Cleared here rather than through SetForNewGame, whose patch would log a new game.
         _techs.Clear();
         _recipes.Clear();
         for (int n = r.ReadInt32(); n > 0; n--)
