@@ -88,6 +88,9 @@ writer.Write(1);
 writer.Write(1);
 save.Position = 0;
 GameMain.history.Import(new BinaryReader(save));
+bool[] unlockedSave = added.Select(r => GameMain.history.RecipeUnlocked(r.ID)).ToArray();
+// Then 自动化冶金 (1401) is researched in the running game.
+GameMain.history.UnlockTech(1401);
 
 string Describe(int[] ids, int[] counts)
 {
@@ -101,6 +104,6 @@ for (int i = 0; i < added.Length; i++)
     Console.WriteLine(FormattableString.Invariant(
         $"#{r.ID} {r.Name} | type={r.Type} | time={r.TimeSpend / 60f:0.###}s ({r.TimeSpend} ticks) | {Describe(r.Items, r.ItemCounts)} -> {Describe(r.Results, r.ResultCounts)}") +
         $" | grid={r.GridIndex} | handcraft={r.Handcraft} | icon={r.iconSprite?.name} | index={r.index} | listed={listed}" +
-        $" | unlocked: new game={unlockedNewGame[i]}, save={GameMain.history.RecipeUnlocked(r.ID)} | {r.Description}");
+        $" | unlocked: new game={unlockedNewGame[i]}, save={unlockedSave[i]}, research={GameMain.history.RecipeUnlocked(r.ID)} | {r.Description}");
 }
 return 0;

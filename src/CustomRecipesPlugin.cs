@@ -24,7 +24,7 @@ namespace DSPCustomRecipes
     ///  3. 通过补丁挂接 VFPreload.InvokeOnLoadWorkEnded，在加载完成后为新配方调用 Preload
     ///     （创建图标/锁定信息等运行期数据）；
     ///  4. 按需重建物品的 recipes 缓存并重建图标集，让"物品来源/配方选择"界面看到新配方；
-    ///  5. 监听存档读取 / 新游戏补丁，将自定义配方设为"已解锁"。
+    ///  5. 监听存档读取 / 新游戏 / 研究科技补丁，将自定义配方设为"已解锁"。
     /// </summary>
     [BepInPlugin(ModGuid, ModName, ModVersion)]
     [BepInDependency(LDBToolGuid, BepInDependency.DependencyFlags.HardDependency)]
@@ -824,7 +824,7 @@ namespace DSPCustomRecipes
             }
         }
 
-        /// <summary>存档读取 / 新游戏时把自定义配方设为"已解锁"。</summary>
+        /// <summary>存档读取 / 新游戏 / 研究科技时把自定义配方设为"已解锁"。</summary>
         private static void UnlockAll(GameHistoryData history, string source)
         {
             if (history == null || AddedRecipes.Count == 0)
@@ -918,6 +918,19 @@ namespace DSPCustomRecipes
             private static void Postfix(GameHistoryData __instance)
             {
                 UnlockAll(__instance, "新游戏");
+            }
+        }
+
+        /// <summary>研究完成科技时解锁以它为前置的自定义配方（GameHistoryData.UnlockTech）。</summary>
+        [HarmonyPatch(typeof(GameHistoryData), "UnlockTech")]
+        private static class HistoryUnlockTechPatch
+        {
+            /// <summary>
+            /// Runs after the tech is marked researched, so its tech-gated recipes pass the check.
+            /// </summary>
+            private static void Postfix(GameHistoryData __instance)
+            {
+                UnlockAll(__instance, "研究科技");
             }
         }
 

@@ -137,6 +137,13 @@ public class GameHistoryData
         }
     }
 
+    /// <summary>Research of a tech finishing during a running game.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UnlockTech(int id)
+    {
+        _techs.Add(id);
+    }
+
     public bool TechUnlocked(int id) => _techs.Contains(id);
     public bool RecipeUnlocked(int id) => _recipes.Contains(id);
     public void UnlockRecipe(int id) => _recipes.Add(id);

@@ -117,9 +117,9 @@ public class ExampleTests
         string output = Loaded.Value;
 
         Assert.Contains("unlocked: new game=True, save=True", Line(output, 6));
-        Assert.Contains("unlocked: new game=False, save=False", Line(output, 7));
+        Assert.Contains("unlocked: new game=False, save=False, research=False", Line(output, 7));
         Assert.Contains("unlocked: new game=False, save=True", Line(output, 8));
-        Assert.Contains("unlocked: new game=False, save=False", Line(output, 9));
+        Assert.Contains("unlocked: new game=False, save=False, research=True", Line(output, 9));
         Assert.Contains("指定的解锁科技 \"不存在\" 找不到，改为直接解锁。", output);
         Assert.Contains("unlocked: new game=True, save=True", Line(output, 10));
     }
