@@ -119,7 +119,7 @@ namespace DSPCustomRecipes
         #region 配置文件与定义解析
 
         internal static string ConfigDirectory => Path.Combine(Paths.ConfigPath, ModGuid);
-        internal static string ConfigFile_ => Path.Combine(ConfigDirectory, "recipes.json");
+        internal static string ConfigFilePath => Path.Combine(ConfigDirectory, "recipes.json");
 
         private void LoadDefinitions()
         {
@@ -129,18 +129,18 @@ namespace DSPCustomRecipes
                 {
                     Directory.CreateDirectory(ConfigDirectory);
                 }
-                if (!File.Exists(ConfigFile_))
+                if (!File.Exists(ConfigFilePath))
                 {
                     // The default file is written as UTF-8 without a BOM.
-                    File.WriteAllText(ConfigFile_, ExampleConfig, new UTF8Encoding(false));
-                    Log.LogInfo($"已生成默认配置文件：{ConfigFile_}");
+                    File.WriteAllText(ConfigFilePath, ExampleConfig, new UTF8Encoding(false));
+                    Log.LogInfo($"已生成默认配置文件：{ConfigFilePath}");
                 }
-                string text = File.ReadAllText(ConfigFile_, Encoding.UTF8);
+                string text = File.ReadAllText(ConfigFilePath, Encoding.UTF8);
                 JsonValue root = JsonValue.Parse(text);
                 // A parse failure anywhere leaves Definitions empty, so no recipes are added at
                 // all.
                 Definitions.AddRange(RecipeDefinition.ParseAll(root));
-                Log.LogInfo($"读取到 {Definitions.Count} 条自定义配方定义：{ConfigFile_}");
+                Log.LogInfo($"读取到 {Definitions.Count} 条自定义配方定义：{ConfigFilePath}");
             }
             catch (Exception e)
             {
