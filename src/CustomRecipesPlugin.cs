@@ -836,11 +836,7 @@ namespace DSPCustomRecipes
             {
                 try
                 {
-                    RecipeDefinition def = null;
-                    if (RecipeDefinitions.TryGetValue(recipe, out RecipeDefinition storedDef))
-                    {
-                        def = storedDef;
-                    }
+                    RecipeDefinitions.TryGetValue(recipe, out RecipeDefinition def);
 
                     // A recipe with no stored definition is treated like "always" and unlocked.
                     if (def != null && def.Unlock == UnlockMode.Never)

@@ -95,8 +95,7 @@ namespace DSPCustomRecipes
                 {
                     continue;
                 }
-                RecipeDefinition def = ParseOne(entry, i);
-                result.Add(def);
+                result.Add(ParseOne(entry, i));
             }
             return result;
         }
