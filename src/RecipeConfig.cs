@@ -171,7 +171,7 @@ namespace DSPCustomRecipes
             // Unlock words are compared case-insensitively through lower; the Chinese words are
             // compared against the trimmed text as written. Anything not listed here falls through
             // to a tech name.
-            if (lower == "always" || lower == "true" || lower == "auto" || lower == "always" || text == "总是" || text == "默认")
+            if (lower == "always" || lower == "true" || lower == "auto" || text == "总是" || text == "默认")
             {
                 def.Unlock = UnlockMode.Always;
                 return;
