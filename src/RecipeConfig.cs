@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using RecipeType = ERecipeType;
-using ItemType = EItemType;
 
 namespace DSPCustomRecipes
 {

@@ -82,10 +82,6 @@ public enum ERecipeType
     Research
 }
 
-public enum EItemType
-{
-}
-
 public static class Localization
 {
     /// <summary>A game running in Chinese: a raw name translates to itself.</summary>
