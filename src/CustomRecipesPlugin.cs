@@ -14,7 +14,7 @@ using xiaoye97;
 namespace DSPCustomRecipes
 {
     /// <summary>
-    /// 通过 LDBTool（注入模式 B：PostAddDataAction + Harmony 绑定数据，兼容 v3.0.0+）
+    /// 通过 LDBTool（PostAddDataAction + Harmony 绑定数据，兼容 v3.0.0+）
     /// 向游戏添加自定义的配方。
     ///
     /// 工作方式：
