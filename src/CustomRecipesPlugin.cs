@@ -132,7 +132,7 @@ namespace DSPCustomRecipes
                 if (!File.Exists(ConfigFilePath))
                 {
                     // The default file is written as UTF-8 without a BOM.
-                    File.WriteAllText(ConfigFilePath, ExampleConfig, new UTF8Encoding(false));
+                    File.WriteAllText(ConfigFilePath, DefaultConfig.Text, new UTF8Encoding(false));
                     Log.LogInfo($"已生成默认配置文件：{ConfigFilePath}");
                 }
                 string text = File.ReadAllText(ConfigFilePath, Encoding.UTF8);
@@ -1184,53 +1184,6 @@ namespace DSPCustomRecipes
                 }
             }
         }
-
-        #endregion
-
-        #region 默认配置文件内容
-
-        private const string ExampleConfig = @"{
-  // ===== 自定义配方配置 =====
-  // 修改后需要重启游戏才会生效。
-  // 物品可以填中文名（如 ""铁矿""）、英文名（如 ""Iron Ore""，会自动对照）或物品 ID（如 1001）。
-  // 一条配方里：
-  //   name        显示名称（可选）
-  //   description 说明文字（可选）
-  //   base        以某个现有配方为模板（配方 ID 或名称），下面写了的字段会覆盖模板内容
-  //   type        配方类型：Smelt(冶炼) / Chemical(化工) / Refine(精炼) / Assemble(制造)
-  //               / Particle(粒子) / Fractionate(分馏) / Research(研究)
-  //   time        单次生产耗时（秒）
-  //   inputs      输入物品
-  //   outputs     产出物品
-  //   handcraft   是否显示在复制台（手搓）里，默认 false
-  //   unlock      always(默认，直接解锁) / none(不自动解锁) / tech:<科技名称或ID>
-  //   icon        自定义图标所用物品（可选，默认使用产出物品的图标）
-  //   gridIndex   手动指定图标格子（可选，填 页*1000+行*100+列，例如 2101）
-
-  ""recipes"": [
-    {
-      // 示例 1：完全新增——电弧熔炉用 1 个铁矿直接熔出 2 个铁块
-      ""name"": ""高效冶炼铁块"",
-      ""description"": ""铁矿 x1 -> 铁块 x2"",
-      ""type"": ""Smelt"",
-      ""time"": 1,
-      ""inputs"":  [ { ""item"": ""铁矿"", ""count"": 1 } ],
-      ""outputs"": [ { ""item"": ""铁块"", ""count"": 2 } ],
-      ""handcraft"": false
-    },
-    {
-      // 示例 2：以现有配方 ""铁块"" 为模板，只改耗时并允许手搓
-      ""name"": ""铁块（快速手搓版）"",
-      ""description"": ""以原版铁块配方为模板，耗时缩短到 0.5 秒"",
-      ""base"": ""铁块"",
-      ""time"": 0.5,
-      ""inputs"":  [ { ""item"": ""铁矿"", ""count"": 2 } ],
-      ""outputs"": [ { ""item"": ""铁块"", ""count"": 1 } ],
-      ""handcraft"": true
-    }
-  ]
-}
-";
 
         #endregion
     }
